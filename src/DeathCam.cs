@@ -371,13 +371,13 @@ namespace LethalDeathCam
                 brackenSpeed = 0f;
 
                 carryingBracken = bracken;
+                loggedDragSource = null;
                 // With no usable away direction, the current view direction is used.
                 brackenLookDir = DragAwayDirection();
                 if (brackenLookDir == Vector3.zero)
                 {
                     brackenLookDir = poseRotation * Vector3.forward;
                 }
-                loggedDragSource = null;
                 HideWhileDragged(bracken);
 
                 // A jolt of pitch when the drag begins.
@@ -1110,12 +1110,14 @@ namespace LethalDeathCam
             }
             savedLocalPosition = cam.transform.localPosition;
             savedLocalRotation = cam.transform.localRotation;
-            ourParent = cam.transform.parent;
-            ourLocalPosition = savedLocalPosition;
-            ourLocalRotation = savedLocalRotation;
             savedFov = cam.fieldOfView;
             savedNearClip = cam.nearClipPlane;
             MatchAliveCamera();
+            // CopyFrom also moves the camera to your alive camera's pose: that is our write, not
+            // the game's.
+            ourParent = cam.transform.parent;
+            ourLocalPosition = cam.transform.localPosition;
+            ourLocalRotation = cam.transform.localRotation;
             // The configured field of view, or the one of your gameplay camera.
             cam.fieldOfView = Plugin.FieldOfView.Value > 1f ? Plugin.FieldOfView.Value
                 : player.gameplayCamera.fieldOfView;

@@ -1,0 +1,236 @@
+// Stand-in for the engine's physics queries: box and sphere colliders with real geometry,
+// rays and sphere casts against them, and named layers. No simulation runs.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal,
+        Ignore,
+        Collide,
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float distance;
+        public Collider collider;
+
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+
+    public abstract class Collider : Component
+    {
+        public bool enabled = true;
+        public bool isTrigger;
+
+        // Rays that start inside the collider don't hit it, as in the engine.
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!Sweep(ray.origin, ray.direction, 0f, out float distance, out Vector3 normal)
+                || distance <= 0f || distance > maxDistance)
+            {
+                return false;
+            }
+            hitInfo = new RaycastHit
+            {
+                point = ray.GetPoint(distance), normal = normal, distance = distance, collider = this,
+            };
+            return true;
+        }
+
+        public abstract Vector3 ClosestPoint(Vector3 position);
+
+        // Distance along a unit direction at which a sphere of the given radius first touches
+        // the collider; 0 when it starts overlapping.
+        internal abstract bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal);
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center;
+        public Vector3 size = Vector3.one;
+
+        public override Vector3 ClosestPoint(Vector3 position)
+        {
+            Vector3 local = transform.InverseTransformPoint(position) - center;
+            Vector3 half = size * 0.5f;
+            var clamped = new Vector3(Mathf.Clamp(local.x, -half.x, half.x),
+                Mathf.Clamp(local.y, -half.y, half.y), Mathf.Clamp(local.z, -half.z, half.z));
+            return clamped == local ? position : transform.TransformPoint(center + clamped);
+        }
+
+        // A slab test in the box's own space; a sphere sweep grows the box by the radius.
+        internal override bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal)
+        {
+            Vector3 scale = transform.lossyScale;
+            Vector3 localOrigin = transform.InverseTransformPoint(origin) - center;
+            Vector3 localDirection = transform.InverseTransformPoint(origin + direction) - center - localOrigin;
+            Vector3 half = size * 0.5f;
+            float[] o = { localOrigin.x, localOrigin.y, localOrigin.z };
+            float[] d = { localDirection.x, localDirection.y, localDirection.z };
+            float[] h = { half.x + radius / Mathf.Abs(scale.x), half.y + radius / Mathf.Abs(scale.y), half.z + radius / Mathf.Abs(scale.z) };
+            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+            int enterAxis = -1;
+            distance = 0f;
+            normal = Vector3.zero;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Mathf.Abs(d[axis]) < 1e-9f)
+                {
+                    if (Mathf.Abs(o[axis]) > h[axis])
+                    {
+                        return false;
+                    }
+                    continue;
+                }
+                float near = (-h[axis] - o[axis]) / d[axis];
+                float far = (h[axis] - o[axis]) / d[axis];
+                if (near > far)
+                {
+                    (near, far) = (far, near);
+                }
+                if (near > enter)
+                {
+                    enter = near;
+                    enterAxis = axis;
+                }
+                exit = Mathf.Min(exit, far);
+            }
+            if (enter > exit || exit < 0f)
+            {
+                return false;
+            }
+            distance = Mathf.Max(enter, 0f);
+            if (enter > 0f)
+            {
+                var axisNormal = new Vector3(enterAxis == 0 ? 1f : 0f, enterAxis == 1 ? 1f : 0f, enterAxis == 2 ? 1f : 0f);
+                normal = (transform.rotation * axisNormal) * (d[enterAxis] > 0f ? -1f : 1f);
+            }
+            else
+            {
+                normal = -direction;
+            }
+            return true;
+        }
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center;
+        public float radius = 0.5f;
+
+        private float WorldRadius
+        {
+            get
+            {
+                Vector3 s = transform.lossyScale;
+                return radius * Mathf.Max(Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y)), Mathf.Abs(s.z));
+            }
+        }
+
+        public override Vector3 ClosestPoint(Vector3 position)
+        {
+            Vector3 worldCenter = transform.TransformPoint(center);
+            Vector3 offset = position - worldCenter;
+            return offset.magnitude <= WorldRadius ? position : worldCenter + offset.normalized * WorldRadius;
+        }
+
+        internal override bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal)
+        {
+            Vector3 worldCenter = transform.TransformPoint(center);
+            float reach = WorldRadius + radius;
+            Vector3 toOrigin = origin - worldCenter;
+            float b = Vector3.Dot(toOrigin, direction);
+            float c = toOrigin.sqrMagnitude - reach * reach;
+            distance = 0f;
+            normal = -direction;
+            if (c <= 0f)
+            {
+                return true;
+            }
+            float discriminant = b * b - c;
+            if (b > 0f || discriminant < 0f)
+            {
+                return false;
+            }
+            distance = -b - Mathf.Sqrt(discriminant);
+            normal = (origin + direction * distance - worldCenter).normalized;
+            return true;
+        }
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var ray = new Ray(origin, direction);
+            hitInfo = default;
+            bool hit = false;
+            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            {
+                if (collider.Raycast(ray, out RaycastHit candidate, maxDistance) && (!hit || candidate.distance < hitInfo.distance))
+                {
+                    hitInfo = candidate;
+                    hit = true;
+                }
+            }
+            return hit;
+        }
+
+        // Hits are written in no particular order; at most results.Length of them.
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
+            float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            Vector3 unit = direction.normalized;
+            int count = 0;
+            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            {
+                if (count < results.Length && collider.Sweep(origin, unit, radius, out float distance, out Vector3 normal)
+                    && distance <= maxDistance)
+                {
+                    results[count++] = new RaycastHit
+                    {
+                        point = origin + unit * distance, normal = normal, distance = distance, collider = collider,
+                    };
+                }
+            }
+            return count;
+        }
+
+        private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            return Object.FindObjectsOfType<Collider>().Where(c => c.enabled
+                && (layerMask & (1 << c.gameObject.layer)) != 0
+                && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore));
+        }
+    }
+
+    public static class LayerMask
+    {
+        // The engine's built-in layers and the ones the game's level uses.
+        private static readonly string[] Names =
+        {
+            "Default", "TransparentFX", "Ignore Raycast", "Player", "Water", "UI", "", "",
+            "Room", "", "", "Colliders", "", "", "", "", "", "", "", "Enemies", "", "", "PlayerRagdoll",
+        };
+
+        public static int NameToLayer(string layerName)
+        {
+            return Array.IndexOf(Names, layerName);
+        }
+
+        public static int GetMask(params string[] layerNames)
+        {
+            return layerNames.Select(NameToLayer).Where(layer => layer >= 0).Aggregate(0, (mask, layer) => mask | (1 << layer));
+        }
+    }
+}
