@@ -51,6 +51,8 @@ public class SoundManager : MonoBehaviour
     public static SoundManager Instance { get; private set; }
 
     public int currentMixerSnapshotID;
+    // Seconds the last switch of snapshot takes to blend.
+    public float currentMixerTransitionTime;
 
     private void Awake()
     {
@@ -61,6 +63,7 @@ public class SoundManager : MonoBehaviour
     public void SetDiageticMixerSnapshot(int snapshotID = 0, float transitionTime = 1f)
     {
         currentMixerSnapshotID = snapshotID;
+        currentMixerTransitionTime = transitionTime;
     }
 }
 
@@ -73,6 +76,7 @@ public class HUDManager : MonoBehaviour
     public Transform SpectateBoxesContainer;
     public Text spectatorTipText;
     public GameObject endgameStats;
+    private readonly HashSet<PlayerControllerB> spectateBoxes = new HashSet<PlayerControllerB>();
 
     private void Awake()
     {
@@ -88,13 +92,19 @@ public class HUDManager : MonoBehaviour
         }
     }
 
-    // Shows a box for each player that can be spectated.
+    // Adds a box for each living player that can be spectated and has none yet.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateBoxesSpectateUI()
     {
-        foreach (CanvasRenderer box in SpectateBoxesContainer.GetComponentsInChildren<CanvasRenderer>(true))
+        foreach (PlayerControllerB player in FindObjectsOfType<PlayerControllerB>())
         {
-            box.SetAlpha(1f);
+            if (!player.isPlayerDead && !spectateBoxes.Contains(player))
+            {
+                var box = new GameObject("Box " + player.playerUsername);
+                box.transform.SetParent(SpectateBoxesContainer, false);
+                box.AddComponent<Image>();
+                spectateBoxes.Add(player);
+            }
         }
     }
 

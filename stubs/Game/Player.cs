@@ -130,6 +130,12 @@ public class FlowermanAI : EnemyAI
     public Vector3 destination;
     public float speed = 3f;
 
+    // Stands where it was placed until it is given somewhere to go.
+    private void Awake()
+    {
+        destination = transform.position;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void KillAndCarry(GameNetcodeStuff.PlayerControllerB player)
     {

@@ -154,7 +154,6 @@ public sealed class Round
         GameObject spectateUI = Part("SpectateUI", canvas.transform, Vector3.zero);
         hud.spectatingPlayerText = Part("SpectatingText", spectateUI.transform, Vector3.zero).AddComponent<Text>();
         hud.SpectateBoxesContainer = Part("SpectateBoxes", spectateUI.transform, Vector3.zero).transform;
-        Part("Box", hud.SpectateBoxesContainer, Vector3.zero).AddComponent<Image>();
         hud.spectatorTipText = Part("SpectatorTip", spectateUI.transform, Vector3.zero).AddComponent<Text>();
         hud.endgameStats = Part("EndgameStats", canvas.transform, Vector3.zero);
         hud.endgameStats.AddComponent<Image>();
