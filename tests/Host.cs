@@ -61,8 +61,12 @@ public abstract class Host : IDisposable
         }
     }
 
+    // A view still running, and look input fed to the game, would reach into the next test.
     public void Dispose()
     {
+        round.HUDManager.FillEndGameStats();
+        Round.LookAction.SetValue(Vector2.zero);
+        UnityEngine.InputSystem.Mouse.current.delta.SetValue(Vector2.zero);
         Console.SetOut(console);
     }
 }

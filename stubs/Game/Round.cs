@@ -195,13 +195,13 @@ public sealed class Round
         Part("LOD1", root.transform, Vector3.zero).AddComponent<SkinnedMeshRenderer>().bones = spine.GetComponentsInChildren<Transform>(true);
         body.nightVisionRadar = Part("RadarLight", root.transform, new Vector3(0f, 1.2f, 0f)).AddComponent<Light>();
         body.nightVisionRadar.color = Color.green;
+        body.bodyParts = root.GetComponentsInChildren<Rigidbody>(true);
         if (headOff)
         {
             body.detachedHead = true;
             body.detachedHeadObject = Bone("DetachedHead", root.transform, new Vector3(0.4f, 0.15f, 0.3f), Vector3.zero, Vector3.zero);
             Part("HeadModel", body.detachedHeadObject, Vector3.zero).AddComponent<MeshRenderer>();
         }
-        body.bodyParts = root.GetComponentsInChildren<Rigidbody>(true);
         return root;
     }
 
