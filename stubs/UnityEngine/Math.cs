@@ -239,10 +239,6 @@ namespace UnityEngine
                 const double degreesPerRadian = 180.0 / Math.PI;
                 return new Vector3(WrapDegrees(pitch * degreesPerRadian), WrapDegrees(yaw * degreesPerRadian), WrapDegrees(roll * degreesPerRadian));
             }
-            set
-            {
-                this = Euler(value);
-            }
         }
 
         private static float WrapDegrees(double angle)
@@ -401,13 +397,10 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
 
         public static float Sin(float radians) => MathF.Sin(radians);
-        public static float Cos(float radians) => MathF.Cos(radians);
         public static float Tan(float radians) => MathF.Tan(radians);
         public static float Asin(float value) => MathF.Asin(value);
-        public static float Acos(float value) => MathF.Acos(value);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float value) => MathF.Sqrt(value);
         public static float Abs(float value) => MathF.Abs(value);
@@ -435,16 +428,9 @@ namespace UnityEngine
         }
 
         public static int CeilToInt(float value) => (int)MathF.Ceiling(value);
-        public static int FloorToInt(float value) => (int)MathF.Floor(value);
 
         // Halves round to even, as the engine does.
         public static int RoundToInt(float value) => (int)MathF.Round(value);
-
-        public static bool Approximately(float a, float b)
-        {
-            // Relative tolerance for large values, with a tiny absolute floor so values near zero can still match.
-            return Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-        }
 
         public static float PerlinNoise(float x, float y)
         {
