@@ -50,7 +50,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public bool forceRenderingOff;
     }
 
