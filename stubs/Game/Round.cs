@@ -18,7 +18,6 @@ public sealed class Round
     public PlayerControllerB OtherPlayer;
     public FlowermanAI Bracken;
     public CrawlerAI Crawler;
-    public GrabbableObject Flashlight;
 
     // The game's Look action; the settings object lives across rounds.
     public static InputAction LookAction => IngamePlayerSettings.Instance.playerInput.actions.FindAction("Look");
@@ -81,9 +80,9 @@ public sealed class Round
         round.Crawler = Enemy<CrawlerAI>("Crawler", "Crawler", new Vector3(-4f, 0f, 4f));
 
         GameObject flashlight = Part("Flashlight", round.OtherPlayer.transform, new Vector3(0.3f, 1.2f, 0.3f));
-        round.Flashlight = flashlight.AddComponent<GrabbableObject>();
-        round.Flashlight.itemProperties = new Item { itemName = "Flashlight" };
-        round.Flashlight.playerHeldBy = round.OtherPlayer;
+        GrabbableObject item = flashlight.AddComponent<GrabbableObject>();
+        item.itemProperties = new Item { itemName = "Flashlight" };
+        item.playerHeldBy = round.OtherPlayer;
         Light beam = Part("Beam", flashlight.transform, Vector3.zero).AddComponent<Light>();
         beam.type = LightType.Spot;
         beam.intensity = 300f;

@@ -37,7 +37,6 @@ namespace UnityEngine
         Spot,
         Directional,
         Point,
-        Area,
     }
 
     public class Light : Behaviour
@@ -96,8 +95,6 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace,
     }
 
     public class Canvas : Behaviour
@@ -191,16 +188,14 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    // The render pipeline's per-camera settings; two of them stand for the rest.
+    // The render pipeline's per-camera settings; one of them stands for the rest.
     public class HDAdditionalCameraData : MonoBehaviour
     {
         public bool customRenderingSettings;
-        public Color backgroundColorHDR = Color.black;
 
         public void CopyTo(HDAdditionalCameraData data)
         {
             data.customRenderingSettings = customRenderingSettings;
-            data.backgroundColorHDR = backgroundColorHDR;
         }
     }
 }

@@ -110,12 +110,7 @@ namespace UnityEngine.InputSystem
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
-            InputAction action = actions.FirstOrDefault(a => a.name == actionNameOrId);
-            if (action == null && throwIfNotFound)
-            {
-                throw new System.ArgumentException($"No action '{actionNameOrId}'");
-            }
-            return action;
+            return actions.FirstOrDefault(a => a.name == actionNameOrId);
         }
     }
 

@@ -7,7 +7,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x;
         public float y;
@@ -21,17 +21,9 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 vector, float scale) => new Vector2(vector.x * scale, vector.y * scale);
-        public static Vector2 operator *(float scale, Vector2 vector) => new Vector2(vector.x * scale, vector.y * scale);
-        public static Vector2 operator /(Vector2 vector, float divisor) => new Vector2(vector.x / divisor, vector.y / divisor);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-        public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
-        public override bool Equals(object other) => other is Vector2 vector && Equals(vector);
-        public override int GetHashCode() => HashCode.Combine(x, y);
 
         public override string ToString()
         {
@@ -57,7 +49,6 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
@@ -147,7 +138,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 vector) => new Vector3(-vector.x, -vector.y, -vector.z);
         public static Vector3 operator *(Vector3 vector, float scale) => new Vector3(vector.x * scale, vector.y * scale, vector.z * scale);
-        public static Vector3 operator *(float scale, Vector3 vector) => new Vector3(vector.x * scale, vector.y * scale, vector.z * scale);
         public static Vector3 operator /(Vector3 vector, float divisor) => new Vector3(vector.x / divisor, vector.y / divisor, vector.z / divisor);
 
         // Tolerant on purpose, like the engine, so positions that differ only by float noise compare equal.
@@ -165,7 +155,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -199,8 +189,6 @@ namespace UnityEngine
             // Roll about Z is applied first, then pitch about X, then yaw about Y.
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         public Vector3 eulerAngles
         {
@@ -251,8 +239,6 @@ namespace UnityEngine
             // Adding 360 to a tiny negative value rounds up to exactly 360, and -0 would print as "-0.00"; both mean 0.
             return wrapped >= 360f || wrapped == 0f ? 0f : wrapped;
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -380,16 +366,6 @@ namespace UnityEngine
 
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-        // Exact, unlike ==, so that equal values always share a hash code.
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object other) => other is Quaternion rotation && Equals(rotation);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-        }
     }
 
     public static class Mathf
@@ -408,12 +384,9 @@ namespace UnityEngine
         public static float Sign(float value) => value >= 0f ? 1f : -1f;
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 
         public static float MoveTowards(float current, float target, float maxDelta)
         {
@@ -495,17 +468,6 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color green => new Color(0f, 1f, 0f, 1f);
 
-        public static bool operator ==(Color left, Color right)
-        {
-            float deltaR = left.r - right.r;
-            float deltaG = left.g - right.g;
-            float deltaB = left.b - right.b;
-            float deltaA = left.a - right.a;
-            return deltaR * deltaR + deltaG * deltaG + deltaB * deltaB + deltaA * deltaA < 1e-10f;
-        }
-
-        public static bool operator !=(Color left, Color right) => !(left == right);
-
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
         public override bool Equals(object other) => other is Color color && Equals(color);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -528,11 +490,7 @@ namespace UnityEngine
 
         public Vector3 origin { get; set; }
 
-        public Vector3 direction
-        {
-            get => storedDirection;
-            set => storedDirection = value.normalized;
-        }
+        public Vector3 direction => storedDirection;
 
         public Vector3 GetPoint(float distance) => origin + storedDirection * distance;
     }
@@ -542,7 +500,5 @@ namespace UnityEngine
         private static readonly System.Random generator = new System.Random();
 
         public static float Range(float min, float max) => min + (float)generator.NextDouble() * (max - min);
-
-        public static int Range(int min, int maxExclusive) => maxExclusive > min ? generator.Next(min, maxExclusive) : min;
     }
 }

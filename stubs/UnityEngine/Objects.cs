@@ -27,26 +27,6 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public static implicit operator bool(Object o)
-        {
-            return o != null;
-        }
-
-        public override bool Equals(object other)
-        {
-            return base.Equals(other);
-        }
-
-        public override int GetHashCode()
-        {
-            return base.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return name;
-        }
-
         public static void Destroy(Object target)
         {
             if (target is null || target.destroyed)
@@ -381,11 +361,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public Transform root => parent == null ? this : parent.root;
 

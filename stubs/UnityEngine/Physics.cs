@@ -8,15 +8,12 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
         Ignore,
-        Collide,
     }
 
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
         public Collider collider;
 
@@ -26,20 +23,19 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
 
         // Rays that start inside the collider don't hit it, as in the engine.
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (!Sweep(ray.origin, ray.direction, 0f, out float distance, out Vector3 normal)
+            if (!Sweep(ray.origin, ray.direction, 0f, out float distance)
                 || distance <= 0f || distance > maxDistance)
             {
                 return false;
             }
             hitInfo = new RaycastHit
             {
-                point = ray.GetPoint(distance), normal = normal, distance = distance, collider = this,
+                point = ray.GetPoint(distance), distance = distance, collider = this,
             };
             return true;
         }
@@ -48,7 +44,7 @@ namespace UnityEngine
 
         // Distance along a unit direction at which a sphere of the given radius first touches
         // the collider; 0 when it starts overlapping.
-        internal abstract bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal);
+        internal abstract bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance);
     }
 
     public class BoxCollider : Collider
@@ -66,7 +62,7 @@ namespace UnityEngine
         }
 
         // A slab test in the box's own space; a sphere sweep grows the box by the radius.
-        internal override bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal)
+        internal override bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance)
         {
             Vector3 scale = transform.lossyScale;
             Vector3 localOrigin = transform.InverseTransformPoint(origin) - center;
@@ -76,9 +72,7 @@ namespace UnityEngine
             float[] d = { localDirection.x, localDirection.y, localDirection.z };
             float[] h = { half.x + radius / Mathf.Abs(scale.x), half.y + radius / Mathf.Abs(scale.y), half.z + radius / Mathf.Abs(scale.z) };
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-            int enterAxis = -1;
             distance = 0f;
-            normal = Vector3.zero;
             for (int axis = 0; axis < 3; axis++)
             {
                 if (Mathf.Abs(d[axis]) < 1e-9f)
@@ -98,7 +92,6 @@ namespace UnityEngine
                 if (near > enter)
                 {
                     enter = near;
-                    enterAxis = axis;
                 }
                 exit = Mathf.Min(exit, far);
             }
@@ -107,15 +100,6 @@ namespace UnityEngine
                 return false;
             }
             distance = Mathf.Max(enter, 0f);
-            if (enter > 0f)
-            {
-                var axisNormal = new Vector3(enterAxis == 0 ? 1f : 0f, enterAxis == 1 ? 1f : 0f, enterAxis == 2 ? 1f : 0f);
-                normal = (transform.rotation * axisNormal) * (d[enterAxis] > 0f ? -1f : 1f);
-            }
-            else
-            {
-                normal = -direction;
-            }
             return true;
         }
     }
@@ -141,7 +125,7 @@ namespace UnityEngine
             return offset.magnitude <= WorldRadius ? position : worldCenter + offset.normalized * WorldRadius;
         }
 
-        internal override bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal)
+        internal override bool Sweep(Vector3 origin, Vector3 direction, float radius, out float distance)
         {
             Vector3 worldCenter = transform.TransformPoint(center);
             float reach = WorldRadius + radius;
@@ -149,7 +133,6 @@ namespace UnityEngine
             float b = Vector3.Dot(toOrigin, direction);
             float c = toOrigin.sqrMagnitude - reach * reach;
             distance = 0f;
-            normal = -direction;
             if (c <= 0f)
             {
                 return true;
@@ -160,7 +143,6 @@ namespace UnityEngine
                 return false;
             }
             distance = -b - Mathf.Sqrt(discriminant);
-            normal = (origin + direction * distance - worldCenter).normalized;
             return true;
         }
     }
@@ -175,7 +157,7 @@ namespace UnityEngine
             var ray = new Ray(origin, direction);
             hitInfo = default;
             bool hit = false;
-            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            foreach (Collider collider in Candidates(layerMask))
             {
                 if (collider.Raycast(ray, out RaycastHit candidate, maxDistance) && (!hit || candidate.distance < hitInfo.distance))
                 {
@@ -192,25 +174,24 @@ namespace UnityEngine
         {
             Vector3 unit = direction.normalized;
             int count = 0;
-            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            foreach (Collider collider in Candidates(layerMask))
             {
-                if (count < results.Length && collider.Sweep(origin, unit, radius, out float distance, out Vector3 normal)
+                if (count < results.Length && collider.Sweep(origin, unit, radius, out float distance)
                     && distance <= maxDistance)
                 {
                     results[count++] = new RaycastHit
                     {
-                        point = origin + unit * distance, normal = normal, distance = distance, collider = collider,
+                        point = origin + unit * distance, distance = distance, collider = collider,
                     };
                 }
             }
             return count;
         }
 
-        private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        private static IEnumerable<Collider> Candidates(int layerMask)
         {
             return Object.FindObjectsOfType<Collider>().Where(c => c.enabled
-                && (layerMask & (1 << c.gameObject.layer)) != 0
-                && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore));
+                && (layerMask & (1 << c.gameObject.layer)) != 0);
         }
     }
 
