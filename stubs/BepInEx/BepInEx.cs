@@ -47,7 +47,8 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        private readonly Dictionary<(string Section, string Key), string> rawValues = new Dictionary<(string Section, string Key), string>();
+        private readonly Dictionary<(string Section, string Key), string> rawValues
+            = new Dictionary<(string Section, string Key), string>();
         private readonly List<ConfigEntryBase> boundEntries = new List<ConfigEntryBase>();
 
         public ConfigFile(string configPath, bool saveOnInit)
@@ -67,7 +68,8 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntryBase existingEntry = boundEntries.FirstOrDefault(entry => entry.Section == section && entry.Key == key);
+            ConfigEntryBase existingEntry = boundEntries.FirstOrDefault(entry => entry.Section == section
+                && entry.Key == key);
             if (existingEntry != null)
             {
                 return (ConfigEntry<T>)existingEntry;
@@ -83,13 +85,16 @@ namespace BepInEx.Configuration
         public void Save()
         {
             StringBuilder fileText = new StringBuilder();
-            foreach (string sectionName in boundEntries.Select(entry => entry.Section).Concat(rawValues.Keys.Select(raw => raw.Section)).Distinct())
+            foreach (string sectionName in boundEntries.Select(entry => entry.Section)
+                .Concat(rawValues.Keys.Select(raw => raw.Section)).Distinct())
             {
                 fileText.AppendLine($"[{sectionName}]").AppendLine();
-                List<ConfigEntryBase> sectionEntries = boundEntries.Where(entry => entry.Section == sectionName).ToList();
+                List<ConfigEntryBase> sectionEntries
+                    = boundEntries.Where(entry => entry.Section == sectionName).ToList();
                 foreach (ConfigEntryBase entry in sectionEntries)
                 {
-                    foreach (string descriptionLine in (entry.Description ?? string.Empty).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string descriptionLine in (entry.Description ?? string.Empty)
+                        .Split('\n', StringSplitOptions.RemoveEmptyEntries))
                     {
                         fileText.AppendLine("## " + descriptionLine.TrimEnd('\r'));
                     }
@@ -99,7 +104,8 @@ namespace BepInEx.Configuration
                 }
 
                 // Values for keys no plug-in code has bound yet are kept so they are not lost on save.
-                foreach (var rawEntry in rawValues.Where(raw => raw.Key.Section == sectionName && sectionEntries.All(entry => entry.Key != raw.Key.Key)))
+                foreach (var rawEntry in rawValues.Where(raw => raw.Key.Section == sectionName
+                    && sectionEntries.All(entry => entry.Key != raw.Key.Key)))
                 {
                     fileText.AppendLine($"{rawEntry.Key.Key} = {rawEntry.Value}").AppendLine();
                 }
@@ -122,12 +128,16 @@ namespace BepInEx.Configuration
                 }
                 else if (!line.StartsWith('#') && separatorIndex > 0)
                 {
-                    rawValues[(currentSection, line.Substring(0, separatorIndex).Trim())] = line.Substring(separatorIndex + 1).Trim();
+                    rawValues[(currentSection, line.Substring(0, separatorIndex).Trim())]
+                        = line.Substring(separatorIndex + 1).Trim();
                 }
             }
         }
 
-        private void CreateConfigFolder() => Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+        private void CreateConfigFolder()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+        }
 
         private static bool TryParseValue(Type valueType, string rawValue, out object parsedValue)
         {
@@ -140,7 +150,8 @@ namespace BepInEx.Configuration
                     : Convert.ChangeType(rawValue, valueType, CultureInfo.InvariantCulture);
                 return true;
             }
-            catch (Exception exception) when (exception is FormatException or OverflowException or ArgumentException or InvalidCastException)
+            catch (Exception exception) when (exception is FormatException or OverflowException
+                or ArgumentException or InvalidCastException)
             {
                 parsedValue = null;
                 return false;
@@ -148,9 +159,12 @@ namespace BepInEx.Configuration
         }
 
         // The loader writes booleans in lower case; numbers must not pick up the machine's decimal comma.
-        private static string FormatValue(object value) => value is bool boolValue ? (boolValue ? "true" : "false")
-            : value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture)
-            : value?.ToString() ?? string.Empty;
+        private static string FormatValue(object value)
+        {
+            return value is bool boolValue ? (boolValue ? "true" : "false")
+                : value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture)
+                : value?.ToString() ?? string.Empty;
+        }
     }
 
     public abstract class ConfigEntryBase
@@ -168,7 +182,8 @@ namespace BepInEx.Configuration
     {
         private T currentValue;
 
-        internal ConfigEntry(ConfigFile configFile, string section, string key, string description, T defaultValue, T initialValue)
+        internal ConfigEntry(ConfigFile configFile, string section, string key, string description, T defaultValue,
+            T initialValue)
         {
             ConfigFile = configFile;
             Section = section;
@@ -208,10 +223,24 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data) => WriteLine("Info", data);
-        public void LogWarning(object data) => WriteLine("Warning", data);
-        public void LogError(object data) => WriteLine("Error", data);
+        public void LogInfo(object data)
+        {
+            WriteLine("Info", data);
+        }
 
-        private void WriteLine(string levelName, object data) => Console.Out.WriteLine($"[{levelName,-7}:{SourceName}] {data}");
+        public void LogWarning(object data)
+        {
+            WriteLine("Warning", data);
+        }
+
+        public void LogError(object data)
+        {
+            WriteLine("Error", data);
+        }
+
+        private void WriteLine(string levelName, object data)
+        {
+            Console.Out.WriteLine($"[{levelName,-7}:{SourceName}] {data}");
+        }
     }
 }

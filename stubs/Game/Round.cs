@@ -171,9 +171,10 @@ public sealed class Round
         var root = new GameObject(headOff ? "PlayerRagdollHeadless" : "PlayerRagdoll");
         root.SetActive(false);
         DeadBodyInfo body = root.AddComponent<DeadBodyInfo>();
-        Transform spine = Bone("spine", root.transform, new Vector3(0f, 0.95f, 0f), Vector3.zero, new Vector3(0.35f, 0.25f, 0.2f));
-        Transform chest = Bone("spine.002", Bone("spine.001", spine, new Vector3(0f, 0.15f, 0f)), new Vector3(0f, 0.15f, 0f),
-            Vector3.zero, new Vector3(0.38f, 0.25f, 0.22f));
+        Transform spine = Bone("spine", root.transform, new Vector3(0f, 0.95f, 0f), Vector3.zero,
+            new Vector3(0.35f, 0.25f, 0.2f));
+        Transform chest = Bone("spine.002", Bone("spine.001", spine, new Vector3(0f, 0.15f, 0f)),
+            new Vector3(0f, 0.15f, 0f), Vector3.zero, new Vector3(0.38f, 0.25f, 0.22f));
         Transform neck = Bone("spine.003", chest, new Vector3(0f, 0.2f, 0f));
         Transform head = Bone("spine.004", neck, new Vector3(0f, 0.2f, 0f), Vector3.zero, Vector3.zero);
         Part("Visor", head, new Vector3(0f, 0.05f, 0.1f)).AddComponent<MeshRenderer>();
@@ -191,21 +192,24 @@ public sealed class Round
                 new Vector3(0f, -0.2f, 0f), new Vector3(0.12f, 0.42f, 0.12f));
             Bone("foot" + suffix, shin, new Vector3(0f, -0.42f, 0.05f));
         }
-        Part("LOD1", root.transform, Vector3.zero).AddComponent<SkinnedMeshRenderer>().bones = spine.GetComponentsInChildren<Transform>(true);
+        Part("LOD1", root.transform, Vector3.zero).AddComponent<SkinnedMeshRenderer>().bones
+            = spine.GetComponentsInChildren<Transform>(true);
         body.nightVisionRadar = Part("RadarLight", root.transform, new Vector3(0f, 1.2f, 0f)).AddComponent<Light>();
         body.nightVisionRadar.color = Color.green;
         body.bodyParts = root.GetComponentsInChildren<Rigidbody>(true);
         if (headOff)
         {
             body.detachedHead = true;
-            body.detachedHeadObject = Bone("DetachedHead", root.transform, new Vector3(0.4f, 0.15f, 0.3f), Vector3.zero, Vector3.zero);
+            body.detachedHeadObject = Bone("DetachedHead", root.transform, new Vector3(0.4f, 0.15f, 0.3f),
+                Vector3.zero, Vector3.zero);
             Part("HeadModel", body.detachedHeadObject, Vector3.zero).AddComponent<MeshRenderer>();
         }
         return root;
     }
 
     // A bone; with a collider size it is a physics part (a zero size makes a 0.12 m sphere).
-    private static Transform Bone(string name, Transform parent, Vector3 localPosition, Vector3? center = null, Vector3? size = null)
+    private static Transform Bone(string name, Transform parent, Vector3 localPosition, Vector3? center = null,
+        Vector3? size = null)
     {
         GameObject go = Part(name, parent, localPosition);
         go.layer = LayerMask.NameToLayer("PlayerRagdoll");

@@ -21,9 +21,20 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
 
-        public static Vector2 operator *(Vector2 vector, float scale) => new Vector2(vector.x * scale, vector.y * scale);
-        public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public static Vector2 operator *(Vector2 vector, float scale)
+        {
+            return new Vector2(vector.x * scale, vector.y * scale);
+        }
+
+        public static bool operator ==(Vector2 a, Vector2 b)
+        {
+            return a.x == b.x && a.y == b.y;
+        }
+
+        public static bool operator !=(Vector2 a, Vector2 b)
+        {
+            return !(a == b);
+        }
 
         public override string ToString()
         {
@@ -69,14 +80,20 @@ namespace UnityEngine
             this = normalized;
         }
 
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        public static float Dot(Vector3 a, Vector3 b)
+        {
+            return a.x * b.x + a.y * b.y + a.z * b.z;
+        }
 
         public static Vector3 Cross(Vector3 a, Vector3 b)
         {
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+        public static float Distance(Vector3 a, Vector3 b)
+        {
+            return (a - b).magnitude;
+        }
 
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
         {
@@ -89,14 +106,18 @@ namespace UnityEngine
             return vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
         }
 
-        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        public static Vector3 Scale(Vector3 a, Vector3 b)
+        {
+            return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        }
 
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
         {
             t = Mathf.Clamp01(t);
             float magnitudeA = a.magnitude;
             float magnitudeB = b.magnitude;
-            // Without a direction on either end there is nothing to rotate, so a straight blend is the only sensible answer.
+            // Without a direction on either end there is nothing to rotate, so a straight blend is
+            // the only sensible answer.
             if (magnitudeA < 1e-5f || magnitudeB < 1e-5f)
             {
                 return Lerp(a, b, t);
@@ -134,20 +155,57 @@ namespace UnityEngine
             return MathF.Acos(cosine) * Mathf.Rad2Deg;
         }
 
-        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 vector) => new Vector3(-vector.x, -vector.y, -vector.z);
-        public static Vector3 operator *(Vector3 vector, float scale) => new Vector3(vector.x * scale, vector.y * scale, vector.z * scale);
-        public static Vector3 operator /(Vector3 vector, float divisor) => new Vector3(vector.x / divisor, vector.y / divisor, vector.z / divisor);
+        public static Vector3 operator +(Vector3 a, Vector3 b)
+        {
+            return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        }
+
+        public static Vector3 operator -(Vector3 a, Vector3 b)
+        {
+            return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        }
+
+        public static Vector3 operator -(Vector3 vector)
+        {
+            return new Vector3(-vector.x, -vector.y, -vector.z);
+        }
+
+        public static Vector3 operator *(Vector3 vector, float scale)
+        {
+            return new Vector3(vector.x * scale, vector.y * scale, vector.z * scale);
+        }
+
+        public static Vector3 operator /(Vector3 vector, float divisor)
+        {
+            return new Vector3(vector.x / divisor, vector.y / divisor, vector.z / divisor);
+        }
 
         // Tolerant on purpose, like the engine, so positions that differ only by float noise compare equal.
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+        public static bool operator ==(Vector3 a, Vector3 b)
+        {
+            return (a - b).sqrMagnitude < 1e-10f;
+        }
+
+        public static bool operator !=(Vector3 a, Vector3 b)
+        {
+            return !(a == b);
+        }
 
         // Exact, unlike ==, so that equal values always share a hash code.
-        public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
-        public override bool Equals(object other) => other is Vector3 vector && Equals(vector);
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
+        public bool Equals(Vector3 other)
+        {
+            return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
+        }
+
+        public override bool Equals(object other)
+        {
+            return other is Vector3 vector && Equals(vector);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(x, y, z);
+        }
 
         public override string ToString()
         {
@@ -225,7 +283,8 @@ namespace UnityEngine
                     roll = 0.0;
                 }
                 const double degreesPerRadian = 180.0 / Math.PI;
-                return new Vector3(WrapDegrees(pitch * degreesPerRadian), WrapDegrees(yaw * degreesPerRadian), WrapDegrees(roll * degreesPerRadian));
+                return new Vector3(WrapDegrees(pitch * degreesPerRadian), WrapDegrees(yaw * degreesPerRadian),
+                    WrapDegrees(roll * degreesPerRadian));
             }
         }
 
@@ -304,7 +363,8 @@ namespace UnityEngine
             {
                 return identity;
             }
-            return new Quaternion(-rotation.x / lengthSquared, -rotation.y / lengthSquared, -rotation.z / lengthSquared, rotation.w / lengthSquared);
+            return new Quaternion(-rotation.x / lengthSquared, -rotation.y / lengthSquared,
+                -rotation.z / lengthSquared, rotation.w / lengthSquared);
         }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
@@ -321,7 +381,8 @@ namespace UnityEngine
             float weightB;
             if (cosine > 0.9995f)
             {
-                // Nearly identical: the sine ratio would divide by almost zero, and a linear blend is indistinguishable.
+                // Nearly identical: the sine ratio would divide by almost zero, and a linear
+                // blend is indistinguishable.
                 weightA = 1f - t;
                 weightB = t;
             }
@@ -339,7 +400,10 @@ namespace UnityEngine
                 a.w * weightA + b.w * weightB));
         }
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        public static float Dot(Quaternion a, Quaternion b)
+        {
+            return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        }
 
         public static float Angle(Quaternion a, Quaternion b)
         {
@@ -364,8 +428,15 @@ namespace UnityEngine
             return point + twiceCross * rotation.w + Vector3.Cross(vectorPart, twiceCross);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+        public static bool operator ==(Quaternion a, Quaternion b)
+        {
+            return Dot(a, b) > 0.999999f;
+        }
+
+        public static bool operator !=(Quaternion a, Quaternion b)
+        {
+            return !(a == b);
+        }
     }
 
     public static class Mathf
@@ -374,19 +445,70 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
 
-        public static float Sin(float radians) => MathF.Sin(radians);
-        public static float Tan(float radians) => MathF.Tan(radians);
-        public static float Asin(float value) => MathF.Asin(value);
-        public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Sqrt(float value) => MathF.Sqrt(value);
-        public static float Abs(float value) => MathF.Abs(value);
-        public static float Exp(float power) => MathF.Exp(power);
-        public static float Sign(float value) => value >= 0f ? 1f : -1f;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static float Max(float a, float b) => a > b ? a : b;
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-        public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+        public static float Sin(float radians)
+        {
+            return MathF.Sin(radians);
+        }
+
+        public static float Tan(float radians)
+        {
+            return MathF.Tan(radians);
+        }
+
+        public static float Asin(float value)
+        {
+            return MathF.Asin(value);
+        }
+
+        public static float Atan2(float y, float x)
+        {
+            return MathF.Atan2(y, x);
+        }
+
+        public static float Sqrt(float value)
+        {
+            return MathF.Sqrt(value);
+        }
+
+        public static float Abs(float value)
+        {
+            return MathF.Abs(value);
+        }
+
+        public static float Exp(float power)
+        {
+            return MathF.Exp(power);
+        }
+
+        public static float Sign(float value)
+        {
+            return value >= 0f ? 1f : -1f;
+        }
+
+        public static float Min(float a, float b)
+        {
+            return a < b ? a : b;
+        }
+
+        public static float Max(float a, float b)
+        {
+            return a > b ? a : b;
+        }
+
+        public static float Clamp(float value, float min, float max)
+        {
+            return value < min ? min : value > max ? max : value;
+        }
+
+        public static int Clamp(int value, int min, int max)
+        {
+            return value < min ? min : value > max ? max : value;
+        }
+
+        public static float Clamp01(float value)
+        {
+            return Clamp(value, 0f, 1f);
+        }
 
         public static float MoveTowards(float current, float target, float maxDelta)
         {
@@ -400,10 +522,16 @@ namespace UnityEngine
             return from + (to - from) * t;
         }
 
-        public static int CeilToInt(float value) => (int)MathF.Ceiling(value);
+        public static int CeilToInt(float value)
+        {
+            return (int)MathF.Ceiling(value);
+        }
 
         // Halves round to even, as the engine does.
-        public static int RoundToInt(float value) => (int)MathF.Round(value);
+        public static int RoundToInt(float value)
+        {
+            return (int)MathF.Round(value);
+        }
 
         public static float PerlinNoise(float x, float y)
         {
@@ -428,11 +556,15 @@ namespace UnityEngine
             return Clamp01(0.5f + noise * 0.70710678f);
         }
 
-        private static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+        private static float LerpUnclamped(float a, float b, float t)
+        {
+            return a + (b - a) * t;
+        }
 
         private static float GradientDot(int latticeX, int latticeY, float offsetX, float offsetY)
         {
-            // Integer hash of the lattice point picks one of eight unit gradients; fixed constants keep it deterministic.
+            // Integer hash of the lattice point picks one of eight unit gradients; fixed constants
+            // keep it deterministic.
             uint hash = unchecked((uint)latticeX * 0x8DA6B343u ^ (uint)latticeY * 0xD8163841u);
             hash ^= hash >> 15;
             hash = unchecked(hash * 0x2C1B3C6Du);
@@ -468,9 +600,20 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color green => new Color(0f, 1f, 0f, 1f);
 
-        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-        public override bool Equals(object other) => other is Color color && Equals(color);
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public bool Equals(Color other)
+        {
+            return r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
+        }
+
+        public override bool Equals(object other)
+        {
+            return other is Color color && Equals(color);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(r, g, b, a);
+        }
 
         public override string ToString()
         {
@@ -492,13 +635,19 @@ namespace UnityEngine
 
         public Vector3 direction => storedDirection;
 
-        public Vector3 GetPoint(float distance) => origin + storedDirection * distance;
+        public Vector3 GetPoint(float distance)
+        {
+            return origin + storedDirection * distance;
+        }
     }
 
     public static class Random
     {
         private static readonly System.Random generator = new System.Random();
 
-        public static float Range(float min, float max) => min + (float)generator.NextDouble() * (max - min);
+        public static float Range(float min, float max)
+        {
+            return min + (float)generator.NextDouble() * (max - min);
+        }
     }
 }

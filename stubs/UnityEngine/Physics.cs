@@ -70,7 +70,8 @@ namespace UnityEngine
             Vector3 half = size * 0.5f;
             float[] o = { localOrigin.x, localOrigin.y, localOrigin.z };
             float[] d = { localDirection.x, localDirection.y, localDirection.z };
-            float[] h = { half.x + radius / Mathf.Abs(scale.x), half.y + radius / Mathf.Abs(scale.y), half.z + radius / Mathf.Abs(scale.z) };
+            float[] h = { half.x + radius / Mathf.Abs(scale.x), half.y + radius / Mathf.Abs(scale.y),
+                half.z + radius / Mathf.Abs(scale.z) };
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
             distance = 0f;
             for (int axis = 0; axis < 3; axis++)
@@ -159,7 +160,8 @@ namespace UnityEngine
             bool hit = false;
             foreach (Collider collider in Candidates(layerMask))
             {
-                if (collider.Raycast(ray, out RaycastHit candidate, maxDistance) && (!hit || candidate.distance < hitInfo.distance))
+                if (collider.Raycast(ray, out RaycastHit candidate, maxDistance)
+                    && (!hit || candidate.distance < hitInfo.distance))
                 {
                     hitInfo = candidate;
                     hit = true;
@@ -211,7 +213,8 @@ namespace UnityEngine
 
         public static int GetMask(params string[] layerNames)
         {
-            return layerNames.Select(NameToLayer).Where(layer => layer >= 0).Aggregate(0, (mask, layer) => mask | (1 << layer));
+            return layerNames.Select(NameToLayer).Where(layer => layer >= 0)
+                .Aggregate(0, (mask, layer) => mask | (1 << layer));
         }
     }
 }
