@@ -879,6 +879,7 @@ namespace LethalDeathCam
                     // Player gone: reset death tracking so the next session starts clean.
                     Stop("left the game");
                 }
+                UpdateFadeIn();
                 return;
             }
             bool dead = local.isPlayerDead;
@@ -1138,10 +1139,10 @@ namespace LethalDeathCam
             state = State.Active;
             loggedRender = false;
             nextRetarget = Time.time;
+            ApplyPose();
             CreateLight();
             StartGhostAudio();
             HideHud();
-            ApplyPose();
         }
 
         private static void SwitchTarget(TargetKind kind, Transform t, DeadBodyInfo body)

@@ -67,13 +67,17 @@ public class LightTests : Host
     }
 
     [Theory]
-    [InlineData(0f, 0.5f, 0f, 1.6f)]
-    [InlineData(0f, 2.2f, 0f, 2.2f)]
-    [InlineData(0f, 0.5f, 1.2f, 1.05f)]
-    [InlineData(30f, 1.6f, 0f, 2.9f)]
-    public void TheDeathLightStandsAboveTheFloorUnderTheViewNeverBelowItAndUnderACeiling(float x, float eye, float ceiling, float height)
+    [InlineData(0f, 0.5f, 0f, 1.6f, true)]
+    [InlineData(0f, 2.2f, 0f, 2.2f, true)]
+    [InlineData(0f, 0.5f, 1.2f, 1.05f, true)]
+    [InlineData(30f, 1.6f, 0f, 2.9f, true)]
+    [InlineData(0f, 1.6f, 0f, 1.6f, false)]
+    public void TheDeathLightStandsAboveTheFloorUnderTheViewNeverBelowItAndUnderACeiling(float x, float eye, float ceiling, float height, bool matchAlive)
     {
         Plugin.ViewMode.Value = DeathViewMode.Keep;
+        Plugin.MatchAliveCamera.Value = matchAlive;
+        // Where earlier spectating left the game's spectator camera.
+        round.LocalPlayer.spectateCameraPivot.position = new Vector3(5f, 1.4f, 5f);
         if (ceiling > 0f)
         {
             var low = new GameObject("Low ceiling") { layer = LayerMask.NameToLayer("Room") };
@@ -85,7 +89,8 @@ public class LightTests : Host
         round.LocalPlayer.gameplayCamera.transform.localPosition = new Vector3(0f, eye, 0f);
         Run(1f / 60f);
         round.LocalPlayer.KillPlayer(Vector3.zero);
-        Assert.Equal(height, DeathLight.transform.position.y, 3);
+        Assert.True(Vector3.Distance(new Vector3(x, height, 0f), DeathLight.transform.position) < 0.001f);
+        Assert.Equal(matchAlive ? 400f : 1000f, SpectateCamera.farClipPlane);
         Run(0.5f);
         Assert.True(Vector3.Distance(new Vector3(x, height, 0f), DeathLight.transform.position) < 0.001f);
     }

@@ -93,14 +93,14 @@ public class StartTests : Host
     }
 
     [Theory]
-    [InlineData("revived", "disabled or revived")]
-    [InlineData("disabled", "disabled or revived")]
-    [InlineData("camera", "another camera took over the screen")]
-    [InlineData("left", "left the game")]
-    public void OtherEndingsStopTheViewAtOnce(string happening, string reason)
+    [InlineData("revived", 1f, "disabled or revived")]
+    [InlineData("disabled", 1f, "disabled or revived")]
+    [InlineData("camera", 1f, "another camera took over the screen")]
+    [InlineData("left", 5.25f, "left the game")]
+    public void OtherEndingsStopTheViewAtOnceAndClearTheEndFade(string happening, float after, string reason)
     {
         round.LocalPlayer.KillPlayer(Vector3.zero);
-        Run(1f);
+        Run(after);
         switch (happening)
         {
             case "revived":
@@ -119,6 +119,8 @@ public class StartTests : Host
         Run(0.05f);
         Assert.Contains("Death cam ended: " + reason, Log);
         Assert.Equal(60f, SpectateCamera.fieldOfView);
+        Run(0.35f);
+        Assert.Equal(0f, Black);
     }
 
     [Fact]
