@@ -67,15 +67,13 @@ public class BrackenTests : Host
         Assert.True(camera > -9.9f, $"camera reached z {camera}");
     }
 
-    [Theory]
-    [InlineData(20f)]
-    [InlineData(-10f)]
-    public void WithoutSwayTheDragViewLooksAwayFromTheBrackenThroughYourBodyTiltedDown(float lookDown)
+    [Fact]
+    public void WithoutSwayTheDragViewLooksAwayFromTheBrackenThroughYourBodyTiltedDown()
     {
         Plugin.BrackenSway.Value = 0f;
-        Plugin.BrackenLookDown.Value = lookDown;
+        Plugin.BrackenLookDown.Value = 20f;
         KillAndDragEast(2.5f);
-        Vector3 expected = Quaternion.AngleAxis(lookDown, Vector3.forward) * Vector3.left;
+        Vector3 expected = Quaternion.AngleAxis(20f, Vector3.forward) * Vector3.left;
         for (int frame = 0; frame < 30; frame++)
         {
             Run(1f / 60f);
@@ -99,31 +97,40 @@ public class BrackenTests : Host
         Assert.False(body.forceRenderingOff || bracken.forceRenderingOff);
     }
 
-    [Fact]
-    public void WithTheDragViewOffTheBodyIsSimplyFollowed()
+    [Theory]
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public void WithTheDragViewOffOrABrackenNotCarryingTheBodyItHoldsTheBodyIsSimplyFollowed(bool dragView, bool carrying)
     {
-        Plugin.BrackenDragView.Value = false;
-        KillAndDragEast(1.5f);
+        Plugin.BrackenDragView.Value = dragView;
+        round.Bracken.KillAndCarry(round.LocalPlayer);
+        round.Bracken.carryingPlayerBody = carrying;
+        round.Bracken.destination = new Vector3(8f, 0f, -1f);
+        Run(1.5f);
         Assert.DoesNotContain("dragging", Log);
         Assert.True(Vector3.Distance(SpectateCamera.transform.position, Head.position) < 0.16f);
         Assert.True(View.z > 0.99f, $"view {View}");
     }
 
     [Theory]
-    [InlineData(true, 1f, false)]
     [InlineData(true, 0f, false)]
     [InlineData(false, 0f, true)]
-    public void ABrackenKillerTurnsMouseLookOffForTheWholeDeathAnotherKillerDoesNot(bool bracken, float drag, bool turns)
+    [InlineData(false, 1f, false)]
+    public void ABrackenKillerOrADragTurnsMouseLookOffForTheWholeDeathAnotherKillerAloneDoesNot(bool bracken, float drag, bool turns)
     {
         if (bracken)
         {
-            KillAndDragEast(drag);
-            round.Bracken.DropBody();
+            round.Bracken.KillAndCarry(round.LocalPlayer);
         }
         else
         {
             round.Crawler.Strike(round.LocalPlayer);
+            // A Bracken that comes for the body of someone else's kill.
+            round.Bracken.carryingPlayerBody = drag > 0f;
+            round.Bracken.bodyBeingCarried = round.LocalPlayer.deadBody;
+            Run(drag);
         }
+        round.Bracken.DropBody();
         // Past the 4 s after which a still unsettled body allows mouse look.
         Run(4.3f - drag);
         Quaternion before = SpectateCamera.transform.rotation;

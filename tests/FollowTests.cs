@@ -313,19 +313,11 @@ public class FollowTests : Host
     [Theory]
     [InlineData("keep")]
     [InlineData("head")]
-    [InlineData("bracken")]
-    public void NoMouseLookInKeepModeForADetachedHeadOrAfterABrackenDeath(string death)
+    public void NoMouseLookInKeepModeOrForADetachedHead(string death)
     {
         Look(new Vector2(25f, 0f));
-        if (death == "bracken")
-        {
-            round.Bracken.KillAndCarry(Player);
-        }
-        else
-        {
-            Plugin.ViewMode.Value = death == "keep" ? DeathViewMode.Keep : DeathViewMode.FollowBody;
-            Kill(death == "head" ? 1 : 0);
-        }
+        Plugin.ViewMode.Value = death == "keep" ? DeathViewMode.Keep : DeathViewMode.FollowBody;
+        Kill(death == "head" ? 1 : 0);
         Run(2f);
         Assert.DoesNotContain("Mouse look: receiving input", Log);
     }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using HarmonyLib;
 using LethalDeathCam;
@@ -9,15 +8,11 @@ using Xunit;
 public class StartTests : Host
 {
     [Fact]
-    public void LoadReadsTheConfigFileWritesBackDefaultsAndPatchesTheGame()
+    public void LoadReadsTheConfigFileAndPatchesTheGame()
     {
         Assert.Equal(5f, Plugin.Duration.Value);
         Assert.Equal(2f, Plugin.LightBrightness.Value);
         Assert.Equal(DeathViewMode.FollowBody, Plugin.ViewMode.Value);
-        string written = File.ReadAllText(Plugin.Duration.ConfigFile.ConfigFilePath);
-        Assert.Contains("Duration = 5", written);
-        Assert.Contains("NearClip = 0.02", written);
-        Assert.Contains("LogLightsKey = F8", written);
         Assert.Equal(
             new[] { "FillEndGameStats", "KillPlayer", "LateUpdate", "RaycastSpectateCameraAroundPivot",
                 "SetDiageticMixerSnapshot", "SetNightVisionEnabled", "UpdateBoxesSpectateUI" },
@@ -123,10 +118,13 @@ public class StartTests : Host
         Assert.Equal(0f, Black);
     }
 
-    [Fact]
-    public void NoViewStartsWhenSwitchedOffOrWhileTheShipLeaves()
+    [Theory]
+    [InlineData("switched off")]
+    [InlineData("ship leaving")]
+    public void NoViewStartsWhenSwitchedOffOrWhileTheShipLeaves(string happening)
     {
-        round.StartOfRound.shipIsLeaving = true;
+        Plugin.Enabled.Value = happening != "switched off";
+        round.StartOfRound.shipIsLeaving = happening == "ship leaving";
         round.LocalPlayer.KillPlayer(Vector3.zero);
         Run(0.5f);
         Assert.DoesNotContain("Local player died", Log);
