@@ -1,4 +1,5 @@
-// A plain stand-in for the mod loader's API (plug-in attribute, base class, config file, logging); not the loader.
+// A plain stand-in for the mod loader's API (plug-in attribute, base class, config file,
+// logging); not the loader.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -149,7 +149,7 @@ public sealed class Round
         HUDManager hud = round.HUDManager = canvas.AddComponent<HUDManager>();
         hud.HUDContainer = Part("HUDContainer", canvas.transform, Vector3.zero);
         Part("Inventory", hud.HUDContainer.transform, Vector3.zero).AddComponent<Image>();
-        Part("Clock", hud.HUDContainer.transform, Vector3.zero).AddComponent<Text>().text = "8:00 AM";
+        Part("Clock", hud.HUDContainer.transform, Vector3.zero).AddComponent<Text>();
         GameObject spectateUI = Part("SpectateUI", canvas.transform, Vector3.zero);
         hud.spectatingPlayerText = Part("SpectatingText", spectateUI.transform, Vector3.zero).AddComponent<Text>();
         hud.SpectateBoxesContainer = Part("SpectateBoxes", spectateUI.transform, Vector3.zero).transform;

@@ -160,7 +160,6 @@ namespace UnityEngine.UI
 
     public class Text : Graphic
     {
-        public string text;
     }
 
     public class RawImage : Graphic
