@@ -2507,11 +2507,15 @@ namespace LethalDeathCam
         {
             Vector3 fwd = q * Vector3.forward;
             Vector3 up = q * Vector3.up;
-            // Heading taken from forward minus the up-vector's horizontal part scaled by
-            // forward.y. This stays defined when looking straight up or down, where the flattened
-            // forward is zero. For example, straight up with yaw 0 gives h = (0,0,1) and so yaw 0.
+            // Heading taken from the flattened forward, which roll leaves alone. Looking straight
+            // up or down it is zero, so the up-vector's horizontal part, turned by forward.y, takes
+            // its place. For example, straight up with yaw 0 gives h = (0,0,1) and so yaw 0.
             // Positive pitch means looking down, matching Quaternion.Euler.
-            Vector3 h = Flat(fwd) - Flat(up) * fwd.y;
+            Vector3 h = Flat(fwd);
+            if (h.sqrMagnitude < 1e-6f)
+            {
+                h = -Flat(up) * fwd.y;
+            }
             yaw = h.sqrMagnitude > 1e-8f
                 ? Mathf.Atan2(h.x, h.z) * Mathf.Rad2Deg : 0f;
             pitch = -Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg;

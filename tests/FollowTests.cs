@@ -41,8 +41,8 @@ public class FollowTests : Host
         Run(0.5f);
         Assert.Contains("following ragdoll bone 'spine.004'", Log);
         Transform body = Body.transform;
-        body.SetPositionAndRotation(new Vector3(2f, 0f, 3f), Quaternion.Euler(0f, 90f, 30f));
-        Quaternion level = lockRoll ? Quaternion.Euler(0f, 90f, 0f) : body.rotation;
+        body.SetPositionAndRotation(new Vector3(2f, 0f, 3f), Quaternion.Euler(20f, 90f, 30f));
+        Quaternion level = lockRoll ? Quaternion.Euler(20f, 90f, 0f) : body.rotation;
         Run(1f / 60f);
         Assert.Equal(smoothing > 0f, Quaternion.Angle(level, View.rotation) > 45f);
         Run(1f);
