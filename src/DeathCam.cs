@@ -710,9 +710,9 @@ namespace LethalDeathCam
             {
                 return;
             }
-            bool being = carryingBracken != null;
+            bool beingDragged = carryingBracken != null;
             // The drag offset and wander ramp in and out over about 0.67 s (rate 1.5 per second).
-            dragBlend = Mathf.MoveTowards(dragBlend, being ? 1f : 0f, dt * 1.5f);
+            dragBlend = Mathf.MoveTowards(dragBlend, beingDragged ? 1f : 0f, dt * 1.5f);
 
             float strength = Plugin.BrackenSway.Value;
             if (strength <= 0f)
@@ -724,7 +724,7 @@ namespace LethalDeathCam
                 return;
             }
             float targetYaw = 0f, targetPitch = 0f;
-            if (being)
+            if (beingDragged)
             {
                 // Acceleration along and across the view's heading tips the view
                 // forward/back and sideways.
@@ -2166,9 +2166,9 @@ namespace LethalDeathCam
 
         private static void UpdateOwnBody()
         {
-            OwnBodyMode mode = Plugin.HideOwnBody.Value;
+            OwnBodyMode hideMode = Plugin.HideOwnBody.Value;
             // Any case without a followed body shows everything again.
-            if (targetKind != TargetKind.Body || targetBody == null || cam == null || mode == OwnBodyMode.Off)
+            if (targetKind != TargetKind.Body || targetBody == null || cam == null || hideMode == OwnBodyMode.Off)
             {
                 ShowOwnBody();
                 return;
@@ -2180,7 +2180,7 @@ namespace LethalDeathCam
                 // as they are.
                 return;
             }
-            if (mode == OwnBodyMode.Always)
+            if (hideMode == OwnBodyMode.Always)
             {
                 // Always mode hides by renderer, so swapped limb bones are put back first.
                 ClearHiddenLimbs();
