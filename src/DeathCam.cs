@@ -362,7 +362,7 @@ namespace LethalDeathCam
 
             if (bracken != null && carryingBracken == null)
             {
-                Plugin.logger.LogInfo($"Death cam: a Bracken is dragging your body");
+                Plugin.logger.LogInfo("Death cam: a Bracken is dragging your body");
                 // Motion tracking is reset, so the first velocity isn't measured from a stale
                 // position.
                 brackenLastPos = bracken.transform.position;
@@ -602,7 +602,7 @@ namespace LethalDeathCam
             {
                 // A fresh safe point starts fully clear, so the first drag frame doesn't ease out
                 // from an old, smaller value.
-                clearFraction = 1f; // new point, start from fully out (no lag)
+                clearFraction = 1f;
             }
             haveDragSafePoint = true;
         }
@@ -1019,13 +1019,12 @@ namespace LethalDeathCam
             brackenDeath = frameEnemy is FlowermanAI || killer is FlowermanAI;
             Plugin.logger.LogInfo(mode == DeathViewMode.Keep
                 ? "Local player died: keeping the first-person view."
-                : $"Local player died, looking for something to follow...");
+                : "Local player died, looking for something to follow...");
             Begin();
             // Attaches on the same frame as the death, so the first rendered frame is already on
             // the body.
             if (state == State.Active && mode == DeathViewMode.FollowBody)
             {
-                // Attach right away instead of waiting for the next frame.
                 CheckTarget();
             }
         }
@@ -1064,8 +1063,7 @@ namespace LethalDeathCam
 
         private static bool TargetLost()
         {
-            TargetKind kind = targetKind;
-            return (kind == TargetKind.Body || kind == TargetKind.DetachedHead) &&
+            return (targetKind == TargetKind.Body || targetKind == TargetKind.DetachedHead) &&
                 (rotationSource == null || targetBody == null || targetBody.deactivated);
         }
 
@@ -1328,7 +1326,7 @@ namespace LethalDeathCam
             // Nothing is drawn, or an ending fade owns the alpha.
             if (fadeAlpha <= 0f || endingReason != null)
             {
-                return; // nothing on screen, or an ending's fade takes over
+                return;
             }
             // While fadeInStart is still -99, intro is far above 1, so alpha stays 0.
             float intro = (Time.time - fadeInStart) / FadeInTime;
