@@ -2506,8 +2506,8 @@ namespace LethalDeathCam
             Vector3 fwd = q * Vector3.forward;
             Vector3 up = q * Vector3.up;
             // Heading taken from the flattened forward, which roll leaves alone. Looking straight
-            // up or down it is zero, so the up-vector's horizontal part, turned by forward.y, takes
-            // its place. For example, straight up with yaw 0 gives h = (0,0,1) and so yaw 0.
+            // up or down it is zero, so the up-vector's horizontal part, negated and scaled by
+            // forward.y, takes its place. For example, straight up with yaw 0 gives h = (0,0,1) and so yaw 0.
             // Positive pitch means looking down, matching Quaternion.Euler.
             Vector3 h = Flat(fwd);
             if (h.sqrMagnitude < 1e-6f)
